@@ -173,7 +173,7 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <returns></returns>
         public SysUser GetTaskSubmiter(t_wf_worktask_instance wk_instance)
         {
-            return GetTaskSubmiter(wk_instance.id);
+            return GetTaskSubmiter(wk_instance.workflow_instance_id);
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace calsaVio.WorkFlow.Bussiness
         {
             v_t_wf_workflow_instance instance = GetEntityById<v_t_wf_workflow_instance>(wk_instance_id);
             Guid user_id = instance.add_user;
-            t_wf_worktask next = GetNextTask(instance.current_task_id);
+            t_wf_worktask next = GetNextTask(instance);
 
             return null;
         }
@@ -255,7 +255,7 @@ namespace calsaVio.WorkFlow.Bussiness
 
             if (lineList != null)
             {
-                var linelist1 = lineList.Where(p => p.begin_worktask_id == task_instance.id).ToList();
+                var linelist1 = lineList.Where(p => p.begin_worktask_id == task_instance.task_id).ToList();
                 if (linelist1.Count == 0)
                 {
                     return null;
@@ -269,7 +269,7 @@ namespace calsaVio.WorkFlow.Bussiness
                 {
                     foreach (var item in linelist1)
                     {
-                        string comm = string.Format("select count(*) from {0} where {1}", instance.master_table, string.IsNullOrEmpty(item.condition) ? "1=1" : item.condition);
+                        string comm = string.Format("select count(*) from {0} where {2}='{3}' and ({1})", instance.master_table, string.IsNullOrEmpty(item.condition) ? "1=1" : item.condition, instance.master_key, instance.workflow_data_key_value);
                         var dt = GetDataBySqlComm(comm);
                         if (dt != null && dt.Rows.Count > 0 && Convert.ToInt32(dt.Rows[0][0]) > 0)
                         {
@@ -312,7 +312,7 @@ namespace calsaVio.WorkFlow.Bussiness
                     //迭代该实例表中对应的工作流ID的实例表，查询业务中是否有满足连接线的条件
                     foreach (var item in linelist1)
                     {
-                        string comm = string.Format("select count(*) from {0} where {1}", workflow_instancee.master_table, string.IsNullOrEmpty(item.condition) ? "1=1" : item.condition);
+                        string comm = string.Format("select count(*) from {0} where {2}='{3}' and ({1})", workflow_instancee.master_table, string.IsNullOrEmpty(item.condition) ? "1=1" : item.condition, workflow_instancee.master_key, workflow_instancee.workflow_data_key_value);
                         var dt = GetDataBySqlComm(comm);
                         if (dt != null && dt.Rows.Count > 0 && Convert.ToInt32(dt.Rows[0][0]) > 0)
                         {
