@@ -40,8 +40,10 @@ namespace calsaVio.WorkFlow.Bussiness
                     start(workflow_id, task_id, key_value, user_id);
                     break;
                 case "task":
+                    submit(workflow_id, task_id, key_value, user_id);
                     break;
                 case "state":
+                    submit(workflow_id, task_id, key_value, user_id);
                     break;
                 default:
                     break;
@@ -53,12 +55,36 @@ namespace calsaVio.WorkFlow.Bussiness
 
         public void CaneclWorkFlowInstance(Guid worktask_instance_id, Guid user_id)
         {
-
+            EndWorkFlowInstance("cancel", worktask_instance_id, user_id);
         }
 
         public void RejectWorkFlowInstance(Guid worktask_instance_id, Guid user_id)
-        { }
+        {
+            EndWorkFlowInstance("reject", worktask_instance_id, user_id);
+        }
 
+        /// <summary>
+        /// 结束工作任务实例所在的工作流实例，并记录动作日志
+        /// </summary>
+        /// <param name="action">日志动作</param>
+        /// <param name="worktask_instance_id">工作任务实例Id</param>
+        /// <param name="user_id">操作人ID</param>
+        private void EndWorkFlowInstance(string action, Guid worktask_instance_id, Guid user_id)
+        {
+            try
+            {
+                t_wf_worktask_instance wk_instance = GetEntityById<t_wf_worktask_instance>(worktask_instance_id);
+                t_wf_workflow_instance wf_instance = GetEntityById<t_wf_workflow_instance>(wk_instance.workflow_instance_id);
+                wf_instance.end_time = DateTime.Now;
+                entity = wf_instance;
+                Update();
+                WriteWorkflowLog(action, wk_instance.task_id, user_id);
+            }
+            catch (Exception ex)
+            {
+                throw new ErrorException(ex, user_id);
+            }
+        }
 
 
         #endregion
@@ -116,8 +142,40 @@ namespace calsaVio.WorkFlow.Bussiness
                 workTaskInstance.add_user = user_id;
                 workTaskInstance.add_time = DateTime.Now;
                 Insert(workTaskInstance);
+                WriteWorkflowLog("start", task_id, user_id);
 
                 return result;
+            }
+            catch (Exception ex)
+            {
+                throw new ErrorException(ex, user_id);
+            }
+        }
+
+        /// <summary>
+        /// 提交一个工作流任务，没有下一个任务时结束工作流实例
+        /// </summary>
+        /// <param name="workflow_id">工作流ID</param>
+        /// <param name="task_id">提交的工作流任务ID</param>
+        /// <param name="key_value">工作流被操作实体的ID</param>
+        /// <param name="user_id">提交人ID</param>
+        public bool submit(Guid workflow_id, Guid task_id, Guid key_value, Guid user_id)
+        {
+            try
+            {
+                t_wf_workflow_instance wf_instance = GetEntityByCondition<t_wf_workflow_instance>("workflow_id='" + workflow_id + "' and workflow_data_key_value='" + key_value + "' and end_time<start_time");
+                Guid workTaskInstanceID = Guid.NewGuid();
+                Insert(new t_wf_worktask_instance { id = workTaskInstanceID, task_id = task_id, workflow_instance_id = wf_instance.id, add_user = user_id, add_time = DateTime.Now });
+                SetCurrentTask(wf_instance.id, task_id);
+                if (GetNextTask(wf_instance.id) == null)
+                {
+                    EndWorkFlowInstance("submit", workTaskInstanceID, user_id);
+                }
+                else
+                {
+                    WriteWorkflowLog("submit", task_id, user_id);
+                }
+                return true;
             }
             catch (Exception ex)
             {
@@ -211,8 +269,11 @@ namespace calsaVio.WorkFlow.Bussiness
             v_t_wf_workflow_instance instance = GetEntityById<v_t_wf_workflow_instance>(wk_instance_id);
             Guid user_id = instance.add_user;
             t_wf_worktask next = GetNextTask(instance);
-
-            return null;
+            if (next == null)
+            {
+                return new List<SysUser>();
+            }
+            return GetEntitys<SysUser>("id in (select user_id from t_wf_worktask_operation where worktask_id='" + next.id + "')");
         }
 
         /// <summary>
@@ -395,9 +456,13 @@ namespace calsaVio.WorkFlow.Bussiness
             v_t_wf_workflow_instance v_wk_instance = GetEntityById<v_t_wf_workflow_instance>(workflow_instance_id);
             //下一个任务信息
             t_wf_worktask worktask = GetNextTask(v_wk_instance);
+            if (worktask == null)
+            {
+                return "";
+            }
             //任务操作方式
             var taskoper = GetEntitys<t_wf_worktask_operation>("worktask_id='" + worktask.id + "'");
-            return "";
+            return string.Join(",", taskoper.Select(p => GetEntityById<SysUser>(p.user_id).name));
         }
 
 
@@ -411,7 +476,7 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <returns></returns>
         public IList<t_wf_workflow> GetCanStartList(Guid user_id)
         {
-            return null;
+            return GetEntitys<t_wf_workflow>("id in (select workflow_id from t_wf_worktask where [type]='start' and id in (select worktask_id from t_wf_worktask_operation where user_id='" + user_id + "'))");
         }
 
         /// <summary>
@@ -421,7 +486,7 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <returns></returns>
         public IList<t_wf_workflow_instance> GetToDoList(Guid user_id)
         {
-            return null;
+            return GetEntitys<t_wf_workflow_instance>("end_time<start_time").Where(p => GetOperationUser(p.id).Any(u => u.id == user_id)).ToList();
         }
         /// <summary>
         /// 获取需要当前用户审核的工作流列表（最后一个经User提交的工作流）
@@ -430,7 +495,7 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <returns></returns>
         public IList<t_wf_workflow_instance> GetNeedToDoList(Guid user_id)
         {
-            return null;
+            return GetEntitys<t_wf_workflow_instance>("end_time<start_time and id in (select workflow_instance_id from t_wf_worktask_instance where task_id=current_task_id and add_user='" + user_id + "')");
         }
         #endregion
 
@@ -438,6 +503,7 @@ namespace calsaVio.WorkFlow.Bussiness
 
         public void WriteWorkflowLog(string action, Guid worktask_id, Guid user_id)
         {
+            Insert(new t_wf_workflow_log { id = Guid.NewGuid(), action = action, worktask_id = worktask_id, add_user = user_id, add_time = DateTime.Now });
         }
 
         #endregion
