@@ -98,8 +98,7 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <returns></returns>
         public t_wf_worktask GetBeginTask(Guid workflow_id)
         {
-            t_wf_worktask entity = this.GetEntityByCondition<t_wf_worktask>("workflow_id='" + workflow_id.ToString() + "' and [type]='start'");
-            return entity;
+            return this.GetEntityByCondition<t_wf_worktask>("workflow_id='" + workflow_id.ToString() + "' and [type]='start'");
         }
 
         /// <summary>
@@ -111,7 +110,6 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <param name="user_id">启动人ID</param>
         public bool start(Guid workflow_id, Guid task_id, Guid key_value, Guid user_id)
         {
-            bool result = true;
             try
             {
                 if (task_id == Guid.Empty)
@@ -132,7 +130,6 @@ namespace calsaVio.WorkFlow.Bussiness
                 wfflow_insance.current_task_id = task_id;
                 wfflow_insance.start_time = DateTime.Now;
                 wfflow_insance.end_time = Convert.ToDateTime("1900-01-01");
-                var sql = GetSqlCommand(wfflow_insance);
 
                 Insert(wfflow_insance);
                 t_wf_worktask_instance workTaskInstance = new t_wf_worktask_instance();
@@ -144,7 +141,7 @@ namespace calsaVio.WorkFlow.Bussiness
                 Insert(workTaskInstance);
                 WriteWorkflowLog("start", task_id, user_id);
 
-                return result;
+                return true;
             }
             catch (Exception ex)
             {
@@ -192,10 +189,7 @@ namespace calsaVio.WorkFlow.Bussiness
             string w_caption = GetEntityByCondition<t_wf_workflow>("id='" + workflow_id + "'").caption;
             //登录用户姓名
             v_wf_user_information user = GetEntityByCondition<v_wf_user_information>("user_id='" + user_id + "'");
-            string name = user.name;
-            string uername = user.username;
-            string caption = w_caption + "_" + name + "_" + uername + "_" + time.ToString("yyyyMMddmmss");
-            return caption;
+            return w_caption + "_" + user.name + "_" + user.username + "_" + time.ToString("yyyyMMddmmss");
 
         }
 
@@ -243,8 +237,7 @@ namespace calsaVio.WorkFlow.Bussiness
         {
 
             v_t_wf_workflow_instance instance = this.GetEntityById<v_t_wf_workflow_instance>(wk_instance_id);
-            Guid user_id = instance.add_user;
-            return GetEntityById<SysUser>(user_id);
+            return GetEntityById<SysUser>(instance.add_user);
         }
 
         /// <summary>
@@ -255,8 +248,7 @@ namespace calsaVio.WorkFlow.Bussiness
         public Guid GetTastSubmitUserID(Guid wk_instance_id)
         {
             v_t_wf_workflow_instance instance = this.GetEntityById<v_t_wf_workflow_instance>(wk_instance_id);
-            Guid user_id = instance.add_user;
-            return user_id;
+            return instance.add_user;
         }
 
         /// <summary>
@@ -267,7 +259,6 @@ namespace calsaVio.WorkFlow.Bussiness
         public IList<SysUser> GetOperationUser(Guid wk_instance_id)
         {
             v_t_wf_workflow_instance instance = GetEntityById<v_t_wf_workflow_instance>(wk_instance_id);
-            Guid user_id = instance.add_user;
             t_wf_worktask next = GetNextTask(instance);
             if (next == null)
             {
@@ -299,8 +290,7 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <returns></returns>
         public t_wf_worktask GetCurrentTask(Guid wk_instance_id)
         {
-            t_wf_workflow_instance entity = GetEntityById<t_wf_workflow_instance>(wk_instance_id);
-            return GetCurrentTask(entity);
+            return GetCurrentTask(GetEntityById<t_wf_workflow_instance>(wk_instance_id));
         }
 
         /// <summary>
@@ -310,8 +300,7 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <returns></returns>
         public t_wf_worktask GetNextTask(t_wf_worktask_instance task_instance)
         {
-            Guid workflow_instance_id = task_instance.workflow_instance_id;
-            v_t_wf_workflow_instance instance = GetEntityById<v_t_wf_workflow_instance>(workflow_instance_id);
+            v_t_wf_workflow_instance instance = GetEntityById<v_t_wf_workflow_instance>(task_instance.workflow_instance_id);
             IList<v_t_wf_contenction_line> lineList = GetEntitys<v_t_wf_contenction_line>(string.Format("workflow_id='{0}'", instance.workflow_id));
 
             if (lineList != null)
@@ -323,8 +312,7 @@ namespace calsaVio.WorkFlow.Bussiness
                 }
                 else if (linelist1.Count == 1)
                 {
-                    Guid worktask_id = linelist1[0].end_task_id;
-                    return GetEntityById<t_wf_worktask>(worktask_id);
+                    return GetEntityById<t_wf_worktask>(linelist1[0].end_task_id);
                 }
                 else
                 {
@@ -334,8 +322,7 @@ namespace calsaVio.WorkFlow.Bussiness
                         var dt = GetDataBySqlComm(comm);
                         if (dt != null && dt.Rows.Count > 0 && Convert.ToInt32(dt.Rows[0][0]) > 0)
                         {
-                            var id = item.end_task_id;
-                            return GetTask(id);
+                            return GetTask(item.end_task_id);
                         }
                     }
                     return null;
@@ -365,8 +352,7 @@ namespace calsaVio.WorkFlow.Bussiness
                 }
                 else if (linelist1.Count == 1)   //连接线等于1，返回剩余任务之
                 {
-                    Guid worktask_id = linelist1[0].end_task_id;
-                    return GetEntityById<t_wf_worktask>(worktask_id);
+                    return GetEntityById<t_wf_worktask>(linelist1[0].end_task_id);
                 }
                 else
                 {
@@ -377,8 +363,7 @@ namespace calsaVio.WorkFlow.Bussiness
                         var dt = GetDataBySqlComm(comm);
                         if (dt != null && dt.Rows.Count > 0 && Convert.ToInt32(dt.Rows[0][0]) > 0)
                         {
-                            var id = item.end_task_id;
-                            return GetTask(id);
+                            return GetTask(item.end_task_id);
                         }
                     }
                     return null;
