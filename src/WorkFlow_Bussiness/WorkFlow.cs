@@ -119,19 +119,19 @@ namespace calsaVio.WorkFlow.Bussiness
 
                 Guid workflow_instance_id = Guid.NewGuid();
                 Guid workTaskInstanceID = Guid.NewGuid();
-                t_wf_workflow_instance wfflow_insance = new t_wf_workflow_instance();
-                wfflow_insance.add_user = user_id;
-                wfflow_insance.add_time = DateTime.Now;
-                wfflow_insance.id = workflow_instance_id;
-                wfflow_insance.workflow_id = workflow_id;
-                wfflow_insance.workflow_data_key_value = key_value.ToString();
-                wfflow_insance.code = FL.Bussiness.IDMaker.GetSequenceStr("workflow_instance_no", "date", "", "");
-                wfflow_insance.caption = CreateCaption(workflow_id, user_id, wfflow_insance.add_time);
-                wfflow_insance.current_task_id = task_id;
-                wfflow_insance.start_time = DateTime.Now;
-                wfflow_insance.end_time = Convert.ToDateTime("1900-01-01");
+                t_wf_workflow_instance wf_instance = new t_wf_workflow_instance();
+                wf_instance.add_user = user_id;
+                wf_instance.add_time = DateTime.Now;
+                wf_instance.id = workflow_instance_id;
+                wf_instance.workflow_id = workflow_id;
+                wf_instance.workflow_data_key_value = key_value.ToString();
+                wf_instance.code = FL.Bussiness.IDMaker.GetSequenceStr("workflow_instance_no", "date", "", "");
+                wf_instance.caption = CreateCaption(workflow_id, user_id, wf_instance.add_time);
+                wf_instance.current_task_id = task_id;
+                wf_instance.start_time = DateTime.Now;
+                wf_instance.end_time = Convert.ToDateTime("1900-01-01");
 
-                Insert(wfflow_insance);
+                Insert(wf_instance);
                 t_wf_worktask_instance workTaskInstance = new t_wf_worktask_instance();
                 workTaskInstance.id = workTaskInstanceID;
                 workTaskInstance.task_id = task_id;
@@ -197,13 +197,13 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <summary>
         /// 修改当前工作任务
         /// </summary>
-        /// <param name="workflow_insance_id">工作流实例Id</param>
+        /// <param name="workflow_instance_id">工作流实例Id</param>
         /// <param name="current_task_id">下一个工作任务Id</param>
-        private void SetCurrentTask(Guid workflow_insance_id, Guid current_task_id)
+        private void SetCurrentTask(Guid workflow_instance_id, Guid current_task_id)
         {
             try
             {
-                t_wf_workflow_instance wf_instance = GetEntityById<t_wf_workflow_instance>(workflow_insance_id);
+                t_wf_workflow_instance wf_instance = GetEntityById<t_wf_workflow_instance>(workflow_instance_id);
                 wf_instance.current_task_id = current_task_id;
                 entity = wf_instance;
                 Update();
@@ -284,7 +284,7 @@ namespace calsaVio.WorkFlow.Bussiness
         }
 
         /// <summary>
-        /// 获取当前workflow_inance的当前任务
+        /// 获取当前workflow_instance的当前任务
         /// </summary>
         /// <param name="wk_instance_id"></param>
         /// <returns></returns>
@@ -334,18 +334,18 @@ namespace calsaVio.WorkFlow.Bussiness
         /// <summary>
         /// 获取工作流下一个任务信息
         /// </summary>
-        /// <param name="workflow_instancee"></param>
+        /// <param name="workflow_instance"></param>
         /// <returns></returns>
-        public t_wf_worktask GetNextTask(v_t_wf_workflow_instance workflow_instancee)
+        public t_wf_worktask GetNextTask(v_t_wf_workflow_instance workflow_instance)
         {
-            Guid workflow_id = workflow_instancee.workflow_id;//工作流ID
+            Guid workflow_id = workflow_instance.workflow_id;//工作流ID
             //连接线
             IList<v_t_wf_contenction_line> lineList = GetEntitys<v_t_wf_contenction_line>(string.Format("workflow_id='{0}'", workflow_id));
             //下一个任务处理
 
             if (lineList != null)
             {
-                var linelist1 = lineList.Where(p => p.begin_worktask_id == workflow_instancee.current_task_id).ToList();  //当前任务下一个连接线集合
+                var linelist1 = lineList.Where(p => p.begin_worktask_id == workflow_instance.current_task_id).ToList();  //当前任务下一个连接线集合
                 if (linelist1.Count == 0)    //连接线等于0，返回空
                 {
                     return null;
@@ -359,7 +359,7 @@ namespace calsaVio.WorkFlow.Bussiness
                     //迭代该实例表中对应的工作流ID的实例表，查询业务中是否有满足连接线的条件
                     foreach (var item in linelist1)
                     {
-                        string comm = string.Format("select count(*) from {0} where {2}='{3}' and ({1})", workflow_instancee.master_table, string.IsNullOrEmpty(item.condition) ? "1=1" : item.condition, workflow_instancee.master_key, workflow_instancee.workflow_data_key_value);
+                        string comm = string.Format("select count(*) from {0} where {2}='{3}' and ({1})", workflow_instance.master_table, string.IsNullOrEmpty(item.condition) ? "1=1" : item.condition, workflow_instance.master_key, workflow_instance.workflow_data_key_value);
                         var dt = GetDataBySqlComm(comm);
                         if (dt != null && dt.Rows.Count > 0 && Convert.ToInt32(dt.Rows[0][0]) > 0)
                         {
