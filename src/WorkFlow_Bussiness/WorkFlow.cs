@@ -73,12 +73,12 @@ namespace calsaVio.WorkFlow.Bussiness
         {
             try
             {
-                t_wf_worktask_instance wk_instance = GetEntityById<t_wf_worktask_instance>(worktask_instance_id);
-                t_wf_workflow_instance wf_instance = GetEntityById<t_wf_workflow_instance>(wk_instance.workflow_instance_id);
+                t_wf_worktask_instance task_instance = GetEntityById<t_wf_worktask_instance>(worktask_instance_id);
+                t_wf_workflow_instance wf_instance = GetEntityById<t_wf_workflow_instance>(task_instance.workflow_instance_id);
                 wf_instance.end_time = DateTime.Now;
                 entity = wf_instance;
                 Update();
-                WriteWorkflowLog(action, wk_instance.task_id, user_id);
+                WriteWorkflowLog(action, task_instance.task_id, user_id);
             }
             catch (Exception ex)
             {
@@ -305,18 +305,18 @@ namespace calsaVio.WorkFlow.Bussiness
 
             if (lineList != null)
             {
-                var linelist1 = lineList.Where(p => p.begin_worktask_id == task_instance.task_id).ToList();
-                if (linelist1.Count == 0)
+                var nextLineList = lineList.Where(p => p.begin_worktask_id == task_instance.task_id).ToList();
+                if (nextLineList.Count == 0)
                 {
                     return null;
                 }
-                else if (linelist1.Count == 1)
+                else if (nextLineList.Count == 1)
                 {
-                    return GetEntityById<t_wf_worktask>(linelist1[0].end_task_id);
+                    return GetEntityById<t_wf_worktask>(nextLineList[0].end_task_id);
                 }
                 else
                 {
-                    foreach (var item in linelist1)
+                    foreach (var item in nextLineList)
                     {
                         string comm = string.Format("select count(*) from {0} where {2}='{3}' and ({1})", instance.master_table, string.IsNullOrEmpty(item.condition) ? "1=1" : item.condition, instance.master_key, instance.workflow_data_key_value);
                         var dt = GetDataBySqlComm(comm);
@@ -345,19 +345,19 @@ namespace calsaVio.WorkFlow.Bussiness
 
             if (lineList != null)
             {
-                var linelist1 = lineList.Where(p => p.begin_worktask_id == workflow_instance.current_task_id).ToList();  //当前任务下一个连接线集合
-                if (linelist1.Count == 0)    //连接线等于0，返回空
+                var nextLineList = lineList.Where(p => p.begin_worktask_id == workflow_instance.current_task_id).ToList();  //当前任务下一个连接线集合
+                if (nextLineList.Count == 0)    //连接线等于0，返回空
                 {
                     return null;
                 }
-                else if (linelist1.Count == 1)   //连接线等于1，返回剩余任务之
+                else if (nextLineList.Count == 1)   //连接线等于1，返回剩余任务之
                 {
-                    return GetEntityById<t_wf_worktask>(linelist1[0].end_task_id);
+                    return GetEntityById<t_wf_worktask>(nextLineList[0].end_task_id);
                 }
                 else
                 {
                     //迭代该实例表中对应的工作流ID的实例表，查询业务中是否有满足连接线的条件
-                    foreach (var item in linelist1)
+                    foreach (var item in nextLineList)
                     {
                         string comm = string.Format("select count(*) from {0} where {2}='{3}' and ({1})", workflow_instance.master_table, string.IsNullOrEmpty(item.condition) ? "1=1" : item.condition, workflow_instance.master_key, workflow_instance.workflow_data_key_value);
                         var dt = GetDataBySqlComm(comm);
